@@ -1,0 +1,347 @@
+using Microsoft.Win32;
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.ServiceProcess;
+using System.Threading;
+
+namespace StubInstaller
+{
+	public class Functions
+	{
+		public static bool TamperProtectionEnabled()
+		{
+			bool flag = false;
+			try
+			{
+				RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\EvroRia", false);
+				if (registryKey != null)
+				{
+					flag = (int)registryKey.GetValue("PreventStop", "") == 1;
+					registryKey.Close();
+				}
+			}
+			catch
+			{
+			}
+			return flag;
+		}
+
+		public static bool IsNet451()
+		{
+			bool flag = false;
+			try
+			{
+				RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Full", false);
+				if (registryKey != null)
+				{
+					flag = (int)registryKey.GetValue("Release", "") >= 378675;
+					registryKey.Close();
+				}
+			}
+			catch (Exception ex)
+			{
+				Log.Exception(ex, "IsNet451", 59);
+			}
+			return flag;
+		}
+
+		public static int GetServiceStatus(string serviceName)
+		{
+			int num2 = 0;
+			try
+			{
+				if (!DoesServiceExist(serviceName))
+				{
+					return -1;
+				}
+				using (ServiceController serviceController = new ServiceController(serviceName))
+				{
+					if (serviceController.Status == ServiceControllerStatus.Stopped)
+					{
+						num2 = 2;
+					}
+					else if (serviceController.Status == ServiceControllerStatus.Running)
+					{
+						num2 = 1;
+					}
+					else
+					{
+						num2 = 3;
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				Log.Exception(ex, "GetServiceStatus", 99);
+			}
+			return num2;
+		}
+
+		public static bool DoesServiceExist(string serviceName)
+		{
+			ServiceController[] array;
+			if (serviceName.ToLower() == "evroriadriver")
+			{
+				array = ServiceController.GetDevices();
+			}
+			else
+			{
+				array = ServiceController.GetServices();
+			}
+			return array.FirstOrDefault((ServiceController s) => s.ServiceName.ToLower() == serviceName.ToLower()) != null;
+		}
+
+		public static void RunCommand(string command)
+		{
+			if (string.IsNullOrEmpty(command))
+			{
+				return;
+			}
+			System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+			{
+				Verb = "RunAs",
+				FileName = "cmd",
+				Arguments = "/C " + command,
+				CreateNoWindow = true
+			});
+			process.WaitForExit();
+		}
+
+		public static void StartService(string serviceName, int timeoutMilliseconds)
+		{
+			DateTime t = DateTime.UtcNow.AddMinutes(3.0);
+			while (t > DateTime.UtcNow)
+			{
+				using (ServiceController serviceController = new ServiceController(serviceName))
+				{
+					if (serviceController.Status == ServiceControllerStatus.Running)
+					{
+						Log.Info(serviceName + " started", "StartService", 151);
+						break;
+					}
+					try
+					{
+						serviceController.Start();
+						serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMilliseconds((double)timeoutMilliseconds));
+					}
+					catch (Exception ex)
+					{
+						Log.Exception(ex, "StartService", 162);
+					}
+				}
+			}
+		}
+
+		public static void RemoveService(string name)
+		{
+			try
+			{
+				string arguments = Environment.SystemDirectory + "\\net stop " + name;
+				System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+				{
+					Verb = "RunAs",
+					FileName = "cmd",
+					Arguments = "/C " + arguments,
+					CreateNoWindow = true
+				});
+				process.WaitForExit();
+			}
+			catch
+			{
+			}
+			try
+			{
+				string arguments2 = Environment.SystemDirectory + "\\sc.exe delete " + name;
+				System.Diagnostics.Process process2 = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+				{
+					Verb = "RunAs",
+					FileName = "cmd",
+					Arguments = "/C " + arguments2,
+					CreateNoWindow = true
+				});
+				process2.WaitForExit();
+			}
+			catch
+			{
+			}
+			try
+			{
+				string arguments3 = Environment.SystemDirectory + "\\taskkill /im: " + name + ".exe";
+				System.Diagnostics.Process process3 = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+				{
+					Verb = "RunAs",
+					FileName = "cmd",
+					Arguments = "/C " + arguments3,
+					CreateNoWindow = true
+				});
+				process3.WaitForExit();
+			}
+			catch
+			{
+			}
+		}
+
+		public static void DeleteDriver(bool administrators = false)
+		{
+			try
+			{
+				if (!File.Exists(AppPaths.DriverSysPath))
+				{
+					return;
+				}
+				string str = administrators ? "administrators" : Environment.UserName;
+				RunCommand("takeown /f " + AppPaths.DriverSysPath + " && icacls " + AppPaths.DriverSysPath + " /grant " + str + ":F");
+				File.Delete(AppPaths.DriverSysPath);
+			}
+			catch (Exception ex)
+			{
+				Log.Exception(ex, "DeleteDriver", 236);
+			}
+		}
+
+		public static void EnableMonitorMode()
+		{
+			try
+			{
+				Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia").SetValue("MonitorMode", 1, RegistryValueKind.DWord);
+			}
+			catch (Exception ex)
+			{
+				Log.Error("GroupNotWriteRegistry" + ex.Message, "EnableMonitorMode", 251);
+			}
+		}
+
+		public static void RestartService(string serviceName, int timeoutMilliseconds)
+		{
+			Thread.Sleep(5000);
+			ServiceController serviceController = new ServiceController(serviceName);
+			try
+			{
+				int tickCount = Environment.TickCount;
+				TimeSpan timeout = TimeSpan.FromMilliseconds((double)timeoutMilliseconds);
+				try
+				{
+					serviceController.Stop();
+					Log.Info("Stopped Driver", "RestartService", 270);
+					serviceController.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+				}
+				catch (Exception ex)
+				{
+					Log.Error(ex.Message, "RestartService", 277);
+				}
+				int num = Environment.TickCount;
+				timeout = TimeSpan.FromMilliseconds((double)(timeoutMilliseconds - (num - tickCount)));
+				serviceController.Start();
+				serviceController.WaitForStatus(ServiceControllerStatus.Running, timeout);
+				Log.Info("Driver Restarted", "RestartService", 285);
+			}
+			catch (Exception ex2)
+			{
+				Log.Exception(ex2, "RestartService", 289);
+			}
+		}
+
+		public static string ValidateAPI(string apiURL, string installKey = "", string apiKey = "")
+		{
+			apiURL = apiURL.ToLower();
+			string serverUrl = apiURL + "/api/deployment";
+			string result = apiURL;
+			try
+			{
+				using (WebClient webClient = new WebClient())
+				{
+					if (!string.IsNullOrEmpty(installKey))
+					{
+						webClient.Headers.Add("InstallKey", installKey);
+					}
+					else if (!string.IsNullOrEmpty(apiKey))
+					{
+						webClient.Headers.Add("Uniqueidentifier", apiKey);
+					}
+					result = webClient.DownloadString(serverUrl);
+				}
+				result = result.Replace("\\", "").Replace("\"", "");
+			}
+			catch (Exception ex)
+			{
+				Log.Error(string.Concat(new string[]
+				{
+					"Failed to Validate API - ",
+					serverUrl,
+					" ",
+					Environment.NewLine,
+					" ",
+					ex.Message
+				}), "ValidateAPI", 320);
+			}
+			if ((apiURL.Contains("beta.vendor.example") || apiURL.Contains("betaapi.vendor.example")) && result.Contains("api.vendor.example"))
+			{
+				result = apiURL;
+			}
+			return result;
+		}
+
+		public static bool IsOnline(string url)
+		{
+			bool result = false;
+			try
+			{
+				HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url + "/api/echo");
+				httpWebRequest.Timeout = 1000;
+				httpWebRequest.Method = "GET";
+				using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
+				{
+					if (httpWebResponse.StatusCode == HttpStatusCode.OK)
+					{
+						result = true;
+					}
+					else
+					{
+						Log.Info(httpWebResponse.StatusCode.ToString(), "IsOnline", 352);
+					}
+				}
+			}
+			catch
+			{
+				result = false;
+			}
+			return result;
+		}
+
+		public static void SetProxySetting(string proxySetting)
+		{
+			Log.Info("Setting Proxy " + proxySetting, "SetProxySetting", 365);
+			try
+			{
+				WebRequest.DefaultWebProxy = new WebProxy(new Uri(proxySetting), false);
+				Log.Info("Proxy set: " + proxySetting, "SetProxySetting", 371);
+			}
+			catch (Exception ex)
+			{
+				Log.Error("Failed to set Proxy Setting: " + ex.Message, "SetProxySetting", 375);
+			}
+		}
+
+		public static void GetProxySetting()
+		{
+			try
+			{
+				using (WebClient webClient = new WebClient())
+				{
+					webClient.Headers.Add("InstallKey", Config.GroupKey);
+					string text = webClient.DownloadString(Config.APIUrl + "/api/Deployment/GetProxySetting");
+					if (!string.IsNullOrEmpty(text) && text != "null")
+					{
+						Config.SetProxySettingRegistry(text);
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				Log.Error("Failed to get Proxy Settings: " + ex.Message, "GetProxySetting", 398);
+			}
+		}
+	}
+}

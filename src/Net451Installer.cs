@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.Win32;
+using System.IO;
+
+namespace StubInstaller
+{
+    internal class Net451Installer
+    {
+        public static void Install(List<string> customValues, bool serviceExists, bool driverExists, bool heathServiceExists)
+        {
+            if (serviceExists)
+            {
+                Log.Info("Service Already Installed", "Install", 15);
+                Installer.InstallHealthService();
+                return;
+            }
+            if (string.IsNullOrEmpty(Config.InstallKey) && Config.ApiKey.ToLower() == "xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx")
+            {
+                Log.Error("Invalid uniqueidentifier provided", "Install", 23);
+                return;
+            }
+            if (customValues.Any<string>())
+            {
+                foreach (string text in customValues)
+                {
+                    if (text.Contains(":"))
+                    {
+                        string text2 = text.Split(new char[] { ':' })[0].Trim();
+                        string text3 = text.Split(new char[] { ':' })[1].Trim();
+                        try
+                        {
+                            Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia\\CustomValues").SetValue(text2, text3, RegistryValueKind.String);
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Error(string.Concat(new string[]
+                            {
+                                "Unable to Save Custom Value: ",
+                                text2,
+                                " ",
+                                text3,
+                                " ",
+                                Environment.NewLine,
+                                " ",
+                                ex.Message
+                            }), "Install", 44);
+                        }
+                    }
+                }
+            }
+            bool flag = false;
+            Functions.GetProxySetting();
+            if (!File.Exists(AppPaths.ServicePath + ".config"))
+            {
+                Installer.InstallConfigFile(Config.VersionUrl);
+            }
+            if (File.Exists("C:\\ProgramData\\Microsoft\\Windows\\Start Menu\\Programs\\StartUp\\EvroRia.lnk"))
+            {
+                File.Delete("C:\\ProgramData\\Microsoft\\Windows\\Start Menu\\Programs\\StartUp\\EvroRia.lnk");
+            }
+            if (driverExists)
+            {
+                if (Functions.GetServiceStatus("EvroRiaDriver") == 1)
+                {
+                    Log.Info("EvroRiaDriver already installed", "Install", 103);
+                }
+                else
+                {
+                    Functions.StartService("EvroRiaDriver", 30000);
+                    if (Functions.GetServiceStatus("EvroRiaDriver") != 1)
+                    {
+                        Installer.StopAndDeleteService("EvroRiaDriver", false);
+                        driverExists = Functions.DoesServiceExist("EvroRiaDriver");
+                        if (driverExists && File.Exists(AppPaths.DriverSysPath))
+                        {
+                            Log.Warning("EvroRiaDriver already installed but failed to start", "Install", 114);
+                            flag = true;
+                        }
+                        else
+                        {
+                            driverExists = false;
+                        }
+                    }
+                    else
+                    {
+                        Log.Info("EvroRiaDriver already installed", "Install", 123);
+                    }
+                }
+            }
+            if (heathServiceExists)
+            {
+                if (Functions.GetServiceStatus(Config.HealthServiceName) == 1)
+                {
+                    Log.Info(Config.HealthServiceName + " already installed", "Install", 132);
+                }
+                else
+                {
+                    Functions.StartService(Config.HealthServiceName, 30000);
+                    if (Functions.GetServiceStatus(Config.HealthServiceName) != 1)
+                    {
+                        Installer.StopAndDeleteService(Config.HealthServiceName, false);
+                        heathServiceExists = Functions.DoesServiceExist(Config.HealthServiceName);
+                        if (heathServiceExists)
+                        {
+                            Log.Warning(Config.HealthServiceName + " already installed but failed to start", "Install", 142);
+                        }
+                    }
+                    else
+                    {
+                        Log.Info(Config.HealthServiceName + " already installed", "Install", 146);
+                    }
+                }
+            }
+            if (flag)
+            {
+                Log.Error("Install failed", "Install", 153);
+                Installer.InstallHealthService();
+                return;
+            }
+            Functions.EnableMonitorMode();
+            if (!driverExists)
+            {
+                try
+                {
+                    if (File.Exists("C:\\Program Files\\EvroRia\\coreV5.json"))
+                    {
+                        File.Delete("C:\\Program Files\\EvroRia\\coreV5.json");
+                    }
+                    if (File.Exists(Environment.SystemDirectory + "\\drivers\\etc\\EvroRiaCoreFileRules.db"))
+                    {
+                        File.Delete(Environment.SystemDirectory + "\\drivers\\etc\\EvroRiaCoreFileRules.db");
+                    }
+                }
+                catch
+                {
+                }
+                Installer.InstallEvroRiaDriver(Config.VersionUrl);
+            }
+            if (!serviceExists)
+            {
+                Installer.InstallEvroRiaService(Config.VersionUrl);
+            }
+            Installer.InstallEvroRiaTray(Config.VersionUrl);
+            Installer.InstallHealthService();
+        }
+    }
+}
