@@ -17,6 +17,7 @@ namespace StubInstaller
         public const string Email = "email";
         public const string TimeZone = "timezone";
         public const string ApiUrl = "apiurl";
+        public const string UpdateUrl = "updateurl";
         public const string CoreUrl = "coreurl";
         public const string CustomValue = "customvalue";
         public const string RelayURL = "relayurl";

@@ -28,7 +28,7 @@ namespace StubInstaller
             return result;
         }
 
-        private static void InstallHealthService()
+        internal static void InstallHealthService()
         {
             try
             {
@@ -128,7 +128,7 @@ namespace StubInstaller
             return true;
         }
 
-        private static bool InstallDriver()
+        internal static bool InstallDriver()
         {
             try
             {
@@ -192,7 +192,7 @@ namespace StubInstaller
             return true;
         }
 
-        private static bool InstallService()
+        internal static bool InstallService()
         {
             try
             {
