@@ -69,10 +69,8 @@ namespace StubInstaller
             {
                 _readWriteLock.EnterWriteLock();
 
-                // Config.LogFilePath must contain a backslash, or LastIndexOf returns -1 and
-                // Substring throws; the catch below then sends that to the console only.
                 string filePath = Path.Combine(Config.LogFilePath);
-                string logDirectoryPath = filePath.Substring(0, filePath.LastIndexOf("\\"));
+                string logDirectoryPath = Path.GetDirectoryName(filePath);
 
                 if (!Directory.Exists(logDirectoryPath))
                 {

@@ -16,8 +16,13 @@ namespace StubInstaller
                 if (string.IsNullOrEmpty(_cpu))
                 {
                     // This reads the machine-level variable, so a process-level override set for a
-                    // 32-bit process does not affect the result.
+                    // 32-bit process does not affect the result. Where the machine level has none, as
+                    // under Mono, the process's own variable is taken.
                     _cpu = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE", EnvironmentVariableTarget.Machine);
+                    if (string.IsNullOrEmpty(_cpu))
+                    {
+                        _cpu = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
+                    }
                 }
 
                 return _cpu;

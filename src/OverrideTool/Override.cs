@@ -153,7 +153,7 @@ namespace OverrideTool
         private static bool IsWorking()
         {
             bool isOverride = false;
-            string testFile = Path.Combine(Common.Settings.TLPath, Common.Settings.OVERRIDE_TEST_FILE);
+            string testFile = Path.Combine(AppPaths.ServiceFolderPath, Common.Settings.OVERRIDE_TEST_FILE);
             // Up to five tries, 5 seconds apart; because the finally block also runs on break,
             // even a first-try success waits 5 seconds, and a full failure takes about 25.
             for (int i = 0; i < 5; i++)

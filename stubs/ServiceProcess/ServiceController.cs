@@ -21,7 +21,7 @@ namespace System.ServiceProcess
 
     public class ServiceController : IDisposable
     {
-        public const string ServicesKeyPath = @"SYSTEM\CurrentControlSet\Services";
+        private const string ServicesKeyPath = @"SYSTEM\CurrentControlSet\Services";
 
         public ServiceController(string name)
         {
