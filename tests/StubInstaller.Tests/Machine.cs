@@ -19,15 +19,11 @@ namespace StubInstaller.Tests
 
         public Machine()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
             Directory.CreateDirectory(Folder);
         }
 
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), "machine-" + Guid.NewGuid().ToString("N"));
-        public int Port { get; }
+        public int Port { get; } = FreePort();
         public string Url => "http://127.0.0.1:" + Port;
         public string Output { get; private set; }
 
@@ -86,6 +82,15 @@ namespace StubInstaller.Tests
         public void Dispose()
         {
             Directory.Delete(Folder, true);
+        }
+
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         private string KeyFolder(string key)
