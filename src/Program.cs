@@ -78,7 +78,7 @@ namespace StubInstaller
 
             Config.APIUrl = arguments.ContainsKey(ArgumentName.ApiUrl) ? arguments[ArgumentName.ApiUrl] : ApiHelper.GetAPIServer();
             Config.APIUrl = Functions.ValidateAPI(Config.APIUrl, Config.InstallKey, Config.ApiKey);
-            // The server refuses a key that it does not know, and ValidateAPI has logged that.
+            // Any error so far ends the install, such as a key that the server refused in ValidateAPI.
             if (Log.HasError)
             {
                 return;
