@@ -29,6 +29,7 @@ namespace StubInstaller
         public static string HealthServicePath { get; } = Path.Combine(HealthServiceFolderPath, "HealthService.exe");
 
         public static string DriverAppPath { get; } = Path.Combine(ServiceFolderPath, "EvroRiaDriver.sys");
+        public static string DriverInfPath { get; } = Path.Combine(ServiceFolderPath, "EvroRiaDriver.inf");
         public static string DriverSysPath { get; } = Path.Combine(Environment.SystemDirectory, "drivers", "EvroRiaDriver.sys");
         public static string ConsentPath { get; } = Path.Combine(ServiceFolderPath, "EvroRiaConsent.exe");
         public static string ElevationUIPath { get; } = Path.Combine(ServiceFolderPath, "EvroRiaElevationui.exe");

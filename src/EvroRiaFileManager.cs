@@ -24,7 +24,7 @@ namespace StubInstaller
         /// </summary>
         public static List<EvroRiaFile> GetMainFiles()
         {
-            return new[] { AppPaths.ServicePath, AppPaths.DriverAppPath, Path.Combine(AppPaths.ServiceFolderPath, "EvroRiaDriver.inf"), AppPaths.ConsentPath, AppPaths.ElevationUIPath, AppPaths.BitsDllPath, AppPaths.TrayPath, AppPaths.HealthServicePath }
+            return new[] { AppPaths.ServicePath, AppPaths.DriverAppPath, AppPaths.DriverInfPath, AppPaths.ConsentPath, AppPaths.ElevationUIPath, AppPaths.BitsDllPath, AppPaths.TrayPath, AppPaths.HealthServicePath }
                 .Select(path => new EvroRiaFile(Path.GetDirectoryName(path), Path.GetFileName(path))).ToList();
         }
 

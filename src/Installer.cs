@@ -18,7 +18,7 @@ namespace StubInstaller
 
         public static void InstallEvroRiaDriver(string versionUrl)
         {
-            if (Download(versionUrl, AppPaths.DriverAppPath, Path.Combine(AppPaths.ServiceFolderPath, "EvroRiaDriver.inf")))
+            if (Download(versionUrl, AppPaths.DriverAppPath, AppPaths.DriverInfPath))
             {
                 Net8Installer.InstallDriver();
             }

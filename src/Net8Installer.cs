@@ -138,7 +138,7 @@ namespace StubInstaller
                     if (serviceStatus == -1)
                     {
                         Log.Info("Installing Driver", "InstallDriver", 159);
-                        Functions.RunCommand(Environment.SystemDirectory + "\\RUNDLL32.EXE SETUPAPI.DLL,InstallHinfSection DefaultInstall 128 " + Path.Combine(AppPaths.ServiceFolderPath, "EvroRiaDriver.inf"));
+                        Functions.RunCommand(Environment.SystemDirectory + "\\RUNDLL32.EXE SETUPAPI.DLL,InstallHinfSection DefaultInstall 128 " + AppPaths.DriverInfPath);
                         if (!File.Exists(AppPaths.DriverSysPath))
                         {
                             File.Copy(AppPaths.DriverAppPath, AppPaths.DriverSysPath);

@@ -15,10 +15,15 @@ namespace VendorServer
     internal class Program
     {
         private static string dataPath;
+        private static Dictionary<string, string> proxies;
 
         public static void Main(string[] args)
         {
             dataPath = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", ".."));
+            proxies = File.ReadAllLines(Path.Combine(dataPath, "keys.txt"))
+                .Select(line => line.Split('#')[0].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries))
+                .Where(fields => fields.Length > 0)
+                .ToDictionary(fields => fields[0], fields => fields.Length > 1 ? fields[1] : "null", StringComparer.OrdinalIgnoreCase);
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + args[0] + "/");
             listener.Start();
@@ -41,10 +46,6 @@ namespace VendorServer
         {
             string path = Regex.Replace(context.Request.Url.AbsolutePath, "/+", "/").TrimEnd('/').ToLower();
             string key = context.Request.Headers["InstallKey"] ?? context.Request.Headers["Uniqueidentifier"] ?? "";
-            Dictionary<string, string> proxies = File.ReadAllLines(Path.Combine(dataPath, "keys.txt"))
-                .Select(line => line.Split('#')[0].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries))
-                .Where(fields => fields.Length > 0)
-                .ToDictionary(fields => fields[0], fields => fields.Length > 1 ? fields[1] : "null", StringComparer.OrdinalIgnoreCase);
             if (path == "/api/echo")
             {
                 Send(context, 200, Encoding.UTF8.GetBytes("echo"));

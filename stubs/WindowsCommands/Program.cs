@@ -161,7 +161,7 @@ namespace WindowsCommands
             {
                 string[] parts = addService.Split(',');
                 string serviceSection = parts[2].Trim();
-                string binary = InfValues(inf, serviceSection, "ServiceBinary").First().Replace("%12%", driversPath).Replace('\\', '/');
+                string binary = InfValues(inf, serviceSection, "ServiceBinary").First().Replace("%12%", driversPath);
                 RegisterService(parts[0].Trim(), binary, int.Parse(InfValues(inf, serviceSection, "ServiceType").First()), int.Parse(InfValues(inf, serviceSection, "StartType").First()));
             }
             return 0;
