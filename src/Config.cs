@@ -48,8 +48,10 @@ namespace StubInstaller
                 try
                 {
                     // CreateSubKey opens the key if it exists and creates it otherwise.
-                    RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia");
-                    key.SetValue("HealthServiceName", value, RegistryValueKind.String);
+                    using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia"))
+                    {
+                        key.SetValue("HealthServiceName", value, RegistryValueKind.String);
+                    }
                 }
                 catch (Exception e)
                 {
@@ -81,8 +83,10 @@ namespace StubInstaller
             {
                 try
                 {
-                    RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run");
-                    key.SetValue("EvroRiaTray", value, RegistryValueKind.String);
+                    using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run"))
+                    {
+                        key.SetValue("EvroRiaTray", value, RegistryValueKind.String);
+                    }
                 }
                 catch (Exception e)
                 {
@@ -101,9 +105,11 @@ namespace StubInstaller
             var result = false;
             try
             {
-                RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia");
-                key.SetValue("RelayURL", RelayURL, RegistryValueKind.String);
-                key.SetValue("ProxyURL", RelayURL, RegistryValueKind.String);
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia"))
+                {
+                    key.SetValue("RelayURL", RelayURL, RegistryValueKind.String);
+                    key.SetValue("ProxyURL", RelayURL, RegistryValueKind.String);
+                }
                 result = true;
             }
             catch (Exception e)
@@ -116,11 +122,15 @@ namespace StubInstaller
         {
             try
             {
-                RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia");
-                // Stores a one-entry list in the JSON shape that ParseAPIServerList reads, with
-                // cost 100.
-                var setting = @"[{""name"":""" + APIUrl + @""",""cost"":100}]";
-                key.SetValue("APIServers", setting, RegistryValueKind.String);
+                // Written to the 64-bit view, which the APIServers getter reads.
+                using (RegistryKey localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (RegistryKey key = localKey.CreateSubKey("SOFTWARE\\EvroRia"))
+                {
+                    // Stores a one-entry list in the JSON shape that ParseAPIServerList reads, with
+                    // cost 100.
+                    var setting = @"[{""name"":""" + APIUrl + @""",""cost"":100}]";
+                    key.SetValue("APIServers", setting, RegistryValueKind.String);
+                }
             }
             catch (Exception e)
             {
@@ -131,8 +141,10 @@ namespace StubInstaller
         {
             try
             {
-                RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia");
-                key.SetValue("ProxySetting", proxySettings, RegistryValueKind.String);
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia"))
+                {
+                    key.SetValue("ProxySetting", proxySettings, RegistryValueKind.String);
+                }
             }
             catch (Exception e)
             {

@@ -18,7 +18,7 @@ namespace StubInstaller
 				RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\EvroRia", false);
 				if (registryKey != null)
 				{
-					flag = (int)registryKey.GetValue("PreventStop", "") == 1;
+					flag = (int)registryKey.GetValue("PreventStop", 0) == 1;
 					registryKey.Close();
 				}
 			}
@@ -168,7 +168,7 @@ namespace StubInstaller
 			}
 			try
 			{
-				string arguments3 = Environment.SystemDirectory + "\\taskkill /im: " + name + ".exe";
+				string arguments3 = Environment.SystemDirectory + "\\taskkill /im " + name + ".exe";
 				System.Diagnostics.Process process3 = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
 				{
 					Verb = "RunAs",
@@ -205,7 +205,10 @@ namespace StubInstaller
 		{
 			try
 			{
-				Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia").SetValue("MonitorMode", 1, RegistryValueKind.DWord);
+				using (RegistryKey registryKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia"))
+				{
+					registryKey.SetValue("MonitorMode", 1, RegistryValueKind.DWord);
+				}
 			}
 			catch (Exception ex)
 			{
@@ -240,6 +243,10 @@ namespace StubInstaller
 			catch (Exception ex2)
 			{
 				Log.Exception(ex2, "RestartService", 289);
+			}
+			finally
+			{
+				serviceController.Dispose();
 			}
 		}
 

@@ -28,10 +28,13 @@ namespace StubInstaller
                     if (text.Contains(":"))
                     {
                         string text2 = text.Split(new char[] { ':' })[0].Trim();
-                        string text3 = text.Split(new char[] { ':' })[1].Trim();
+                        string text3 = text.Split(new char[] { ':' }, 2)[1].Trim();
                         try
                         {
-                            Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia\\CustomValues").SetValue(text2, text3, RegistryValueKind.String);
+                            using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia\\CustomValues"))
+                            {
+                                key.SetValue(text2, text3, RegistryValueKind.String);
+                            }
                         }
                         catch (Exception ex)
                         {

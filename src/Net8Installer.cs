@@ -75,6 +75,7 @@ namespace StubInstaller
             }
             bool flag = false;
             bool flag2 = false;
+            bool downloaded = true;
             foreach (EvroRiaFile evroRiaFile in EvroRiaFileManager.GetMainFiles())
             {
                 try
@@ -115,6 +116,7 @@ namespace StubInstaller
                 catch (Exception ex)
                 {
                     Log.Error("Couldn't download '" + evroRiaFile.UpdateFileName + "'. " + ex.Message, "InstallServiceAndDriver", 135);
+                    downloaded = false;
                 }
             }
             if (flag2 && !InstallService())
@@ -125,7 +127,7 @@ namespace StubInstaller
             {
                 return false;
             }
-            return true;
+            return downloaded;
         }
 
         internal static bool InstallDriver()
@@ -188,6 +190,7 @@ namespace StubInstaller
             catch (Exception ex4)
             {
                 Log.Exception(ex4, "InstallDriver", 217);
+                return false;
             }
             return true;
         }

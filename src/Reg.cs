@@ -69,7 +69,7 @@ namespace StubInstaller
         {
             try
             {
-                using (RegistryKey registryKey = RegistryKey.OpenBaseKey(registryHive, GetRegistryView()).OpenSubKey(key, true))
+                using (RegistryKey registryKey = RegistryKey.OpenBaseKey(registryHive, GetRegistryView()).OpenSubKey(key, false))
                 {
                     // A missing value gives an empty string, not defaultValue; defaultValue is
                     // used only when the key itself is missing.

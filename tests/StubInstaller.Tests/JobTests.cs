@@ -35,10 +35,10 @@ namespace StubInstaller.Tests
         {
             using (Machine machine = new Machine())
             {
-                Assert.Equal(0, machine.Install("7.5.0", "installkey=INSTALL-KEY-2", "customvalue=Site:Berlin", "customvalue=Team:Ops"));
+                Assert.Equal(0, machine.Install("7.5.0", "installkey=INSTALL-KEY-2", "customvalue=Site:Berlin", "customvalue=Home:https://intranet.example:8443"));
 
                 Assert.Equal("Berlin", machine.Value(@"SOFTWARE\EvroRia\CustomValues", "Site"));
-                Assert.Equal("Ops", machine.Value(@"SOFTWARE\EvroRia\CustomValues", "Team"));
+                Assert.Equal("https://intranet.example:8443", machine.Value(@"SOFTWARE\EvroRia\CustomValues", "Home"));
                 Assert.True(machine.Exists("EvroRia/EvroRiaService.exe.config"));
                 Assert.Equal("\"EvroRia/EvroRiaTray.exe\"", machine.Value(Run, "EvroRiaTray"));
                 Assert.Equal("1", machine.Value(@"SOFTWARE\EvroRia", "MonitorMode"));
