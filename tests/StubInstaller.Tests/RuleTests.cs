@@ -228,7 +228,7 @@ namespace StubInstaller.Tests
 
     public class PowerShellTests
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "ps-" + Guid.NewGuid().ToString("N"), "{90120000-0030-0000-0000-0000000FF1CE}");
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "ps-" + Guid.NewGuid().ToString("N"), "Installer Cache", "{90120000-0030-0000-0000-0000000FF1CE}");
 
         static PowerShellTests()
         {
@@ -236,22 +236,23 @@ namespace StubInstaller.Tests
         }
 
         [Fact]
-        public void TestPathFindsAPathWithAGuidsBracesAndNotAMissingOne()
+        public void TestPathFindsAPathWithSpacesAndAGuidsBracesAndNotAMissingOne()
         {
             Directory.CreateDirectory(folder);
             Assert.True(PowerShell.TestPath(folder));
             Assert.False(PowerShell.TestPath(folder + "0"));
-            Directory.Delete(Path.GetDirectoryName(folder), true);
+            Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(folder)), true);
         }
 
         [Fact]
-        public void DelKeyDeletesAFolderAndWhatItHolds()
+        public void DirRecurseListsAFolderWithSpacesAndDelKeyDeletesItAndWhatItHolds()
         {
             Directory.CreateDirectory(Path.Combine(folder, "sub"));
             File.WriteAllText(Path.Combine(folder, "sub", "a.txt"), "a");
+            Assert.Contains("a.txt", PowerShell.DirRecurse(folder));
             PowerShell.DelKey(folder);
             Assert.False(Directory.Exists(folder));
-            Directory.Delete(Path.GetDirectoryName(folder), true);
+            Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(folder)), true);
         }
     }
 }

@@ -17,7 +17,7 @@ namespace StubInstaller.MSIUninstaller.Services
             {
                 Log.Info(">> Executing: " + commandPath + " " + commandArguments, "ExecuteCommand");
 
-                var proc = new Process
+                using (var proc = new Process
                 {
 	                StartInfo = new ProcessStartInfo
 	                {
@@ -28,24 +28,26 @@ namespace StubInstaller.MSIUninstaller.Services
 		                RedirectStandardError = true,
 		                CreateNoWindow = true
 	                }
-                };
-                proc.OutputDataReceived += (s, e) =>
+                })
                 {
-	                Log.Info(e.Data, "ExecuteCommand");
-	                result += e.Data + Environment.NewLine;
-                };
-                proc.Start();
-                proc.BeginOutputReadLine();
-                // Stderr is read to the end while stdout is read asynchronously, so neither pipe
-                // fills up and blocks the child.
-                var error = proc.StandardError.ReadToEnd();
-                if (!string.IsNullOrEmpty(error))
-                {
-	                Log.Info(error, "ExecuteCommand");
+                    proc.OutputDataReceived += (s, e) =>
+                    {
+                        Log.Info(e.Data, "ExecuteCommand");
+                        result += e.Data + Environment.NewLine;
+                    };
+                    proc.Start();
+                    proc.BeginOutputReadLine();
+                    // Stderr is read to the end while stdout is read asynchronously, so neither pipe
+                    // fills up and blocks the child.
+                    var error = proc.StandardError.ReadToEnd();
+                    if (!string.IsNullOrEmpty(error))
+                    {
+                        Log.Info(error, "ExecuteCommand");
+                    }
+                    // WaitForExit with no timeout also waits for the async output to finish, so result
+                    // is complete here.
+                    proc.WaitForExit();
                 }
-                // WaitForExit with no timeout also waits for the async output to finish, so result
-                // is complete here.
-                proc.WaitForExit();
             }
             catch (Exception ex)
             {
@@ -71,24 +73,23 @@ namespace StubInstaller.MSIUninstaller.Services
             key = key.Replace("{", "`{").Replace("}", "`}");
             // Recursively deletes the key; errors are suppressed, so the returned output does not
             // show failure.
-            var result = ExecuteCommand("powershell.exe", "del \"" + key + "\" -recurse -ErrorAction SilentlyContinue") ?? "";
+            var result = ExecuteCommand("powershell.exe", "del \\\"" + key + "\\\" -recurse -ErrorAction SilentlyContinue") ?? "";
             return result;
         }
 
         public static string RemItemProp(string key, string name)
         {
             key = key.Replace("{", "`{").Replace("}", "`}");
-            return ExecuteCommand("powershell.exe", " remove-itemproperty -path \"" + key + "\" -name " + name + " -ErrorAction SilentlyContinue") ?? "";
+            return ExecuteCommand("powershell.exe", " remove-itemproperty -path \\\"" + key + "\\\" -name \\\"" + name + "\\\" -ErrorAction SilentlyContinue") ?? "";
         }
 
         /// <summary>
-        /// Lists the key tree and joins it into one line; the root is unquoted, so a path with
-        /// spaces splits into several arguments.
+        /// Lists the key tree and joins it into one line.
         /// </summary>
         public static string DirRecurse(string RegistryRoot)
         {
             RegistryRoot = RegistryRoot.Replace("{", "`{").Replace("}", "`}");
-            return ExecuteCommand("powershell.exe", "dir " + RegistryRoot + " -recurse")
+            return ExecuteCommand("powershell.exe", "dir \\\"" + RegistryRoot + "\\\" -recurse")
                 ?.Replace(Environment.NewLine, "")
                 .Trim();
         }
