@@ -74,7 +74,7 @@ namespace StubInstaller
 			}
 			catch (Exception ex)
 			{
-				Log.Exception(ex, "GetServiceStatus", 99);
+				Log.Exception(ex);
 			}
 			return num2;
 		}
@@ -118,7 +118,7 @@ namespace StubInstaller
 				{
 					if (serviceController.Status == ServiceControllerStatus.Running)
 					{
-						Log.Info(serviceName + " started", "StartService", 151);
+						Log.Info(serviceName + " started");
 						break;
 					}
 					try
@@ -128,7 +128,7 @@ namespace StubInstaller
 					}
 					catch (Exception ex)
 					{
-						Log.Exception(ex, "StartService", 162);
+						Log.Exception(ex);
 					}
 				}
 			}
@@ -197,7 +197,7 @@ namespace StubInstaller
 			}
 			catch (Exception ex)
 			{
-				Log.Exception(ex, "DeleteDriver", 236);
+				Log.Exception(ex);
 			}
 		}
 
@@ -212,7 +212,7 @@ namespace StubInstaller
 			}
 			catch (Exception ex)
 			{
-				Log.Error("GroupNotWriteRegistry" + ex.Message, "EnableMonitorMode", 251);
+				Log.Error("GroupNotWriteRegistry" + ex.Message);
 			}
 		}
 
@@ -227,22 +227,22 @@ namespace StubInstaller
 				try
 				{
 					serviceController.Stop();
-					Log.Info("Stopped Driver", "RestartService", 270);
+					Log.Info("Stopped Driver");
 					serviceController.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
 				}
 				catch (Exception ex)
 				{
-					Log.Error(ex.Message, "RestartService", 277);
+					Log.Error(ex.Message);
 				}
 				int num = Environment.TickCount;
 				timeout = TimeSpan.FromMilliseconds((double)(timeoutMilliseconds - (num - tickCount)));
 				serviceController.Start();
 				serviceController.WaitForStatus(ServiceControllerStatus.Running, timeout);
-				Log.Info("Driver Restarted", "RestartService", 285);
+				Log.Info("Driver Restarted");
 			}
 			catch (Exception ex2)
 			{
-				Log.Exception(ex2, "RestartService", 289);
+				Log.Exception(ex2);
 			}
 			finally
 			{
@@ -281,7 +281,7 @@ namespace StubInstaller
 					Environment.NewLine,
 					" ",
 					ex.Message
-				}), "ValidateAPI", 320);
+				}));
 			}
 			if ((apiURL.Contains("beta.vendor.example") || apiURL.Contains("betaapi.vendor.example")) && result.Contains("api.vendor.example"))
 			{
@@ -306,7 +306,7 @@ namespace StubInstaller
 					}
 					else
 					{
-						Log.Info(httpWebResponse.StatusCode.ToString(), "IsOnline", 352);
+						Log.Info(httpWebResponse.StatusCode.ToString());
 					}
 				}
 			}
@@ -319,15 +319,15 @@ namespace StubInstaller
 
 		public static void SetProxySetting(string proxySetting)
 		{
-			Log.Info("Setting Proxy " + proxySetting, "SetProxySetting", 365);
+			Log.Info("Setting Proxy " + proxySetting);
 			try
 			{
 				WebRequest.DefaultWebProxy = new WebProxy(new Uri(proxySetting), false);
-				Log.Info("Proxy set: " + proxySetting, "SetProxySetting", 371);
+				Log.Info("Proxy set: " + proxySetting);
 			}
 			catch (Exception ex)
 			{
-				Log.Error("Failed to set Proxy Setting: " + ex.Message, "SetProxySetting", 375);
+				Log.Error("Failed to set Proxy Setting: " + ex.Message);
 			}
 		}
 
@@ -347,7 +347,7 @@ namespace StubInstaller
 			}
 			catch (Exception ex)
 			{
-				Log.Error("Failed to get Proxy Settings: " + ex.Message, "GetProxySetting", 398);
+				Log.Error("Failed to get Proxy Settings: " + ex.Message);
 			}
 		}
 	}

@@ -12,13 +12,13 @@ namespace StubInstaller
         {
             if (serviceExists)
             {
-                Log.Info("Service Already Installed", "Install", 15);
+                Log.Info("Service Already Installed");
                 Installer.InstallHealthService();
                 return;
             }
             if (string.IsNullOrEmpty(Config.InstallKey) && Config.ApiKey.ToLower() == "xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx")
             {
-                Log.Error("Invalid uniqueidentifier provided", "Install", 23);
+                Log.Error("Invalid uniqueidentifier provided");
                 return;
             }
             if (customValues.Any<string>())
@@ -48,7 +48,7 @@ namespace StubInstaller
                                 Environment.NewLine,
                                 " ",
                                 ex.Message
-                            }), "Install", 44);
+                            }));
                         }
                     }
                 }
@@ -67,7 +67,7 @@ namespace StubInstaller
             {
                 if (Functions.GetServiceStatus("EvroRiaDriver") == 1)
                 {
-                    Log.Info("EvroRiaDriver already installed", "Install", 103);
+                    Log.Info("EvroRiaDriver already installed");
                 }
                 else
                 {
@@ -78,7 +78,7 @@ namespace StubInstaller
                         driverExists = Functions.DoesServiceExist("EvroRiaDriver");
                         if (driverExists && File.Exists(AppPaths.DriverSysPath))
                         {
-                            Log.Warning("EvroRiaDriver already installed but failed to start", "Install", 114);
+                            Log.Warning("EvroRiaDriver already installed but failed to start");
                             flag = true;
                         }
                         else
@@ -88,7 +88,7 @@ namespace StubInstaller
                     }
                     else
                     {
-                        Log.Info("EvroRiaDriver already installed", "Install", 123);
+                        Log.Info("EvroRiaDriver already installed");
                     }
                 }
             }
@@ -96,7 +96,7 @@ namespace StubInstaller
             {
                 if (Functions.GetServiceStatus(Config.HealthServiceName) == 1)
                 {
-                    Log.Info(Config.HealthServiceName + " already installed", "Install", 132);
+                    Log.Info(Config.HealthServiceName + " already installed");
                 }
                 else
                 {
@@ -107,18 +107,18 @@ namespace StubInstaller
                         heathServiceExists = Functions.DoesServiceExist(Config.HealthServiceName);
                         if (heathServiceExists)
                         {
-                            Log.Warning(Config.HealthServiceName + " already installed but failed to start", "Install", 142);
+                            Log.Warning(Config.HealthServiceName + " already installed but failed to start");
                         }
                     }
                     else
                     {
-                        Log.Info(Config.HealthServiceName + " already installed", "Install", 146);
+                        Log.Info(Config.HealthServiceName + " already installed");
                     }
                 }
             }
             if (flag)
             {
-                Log.Error("Install failed", "Install", 153);
+                Log.Error("Install failed");
                 Installer.InstallHealthService();
                 return;
             }

@@ -12,7 +12,7 @@ namespace StubInstaller
         public static bool Install(bool serviceExists, bool driverExists)
         {
             bool result = true;
-            Log.Info("Installation of EvroRia started.", "Install", 16);
+            Log.Info("Installation of EvroRia started.");
             if (InstallDotNetRuntime() && InstallSharedBinaries())
             {
                 if (!InstallServiceAndDriver(serviceExists, driverExists))
@@ -22,7 +22,7 @@ namespace StubInstaller
             }
             else
             {
-                Log.Error("The .NET Runtime files or Shared libraries were not installed, so the service files were not installed. For more details, please refer to the log file.", "Install", 25);
+                Log.Error("The .NET Runtime files or Shared libraries were not installed, so the service files were not installed. For more details, please refer to the log file.");
             }
             InstallHealthService();
             return result;
@@ -42,7 +42,7 @@ namespace StubInstaller
                     Directory.CreateDirectory(evroRiaFile.DirectoryPath);
                 }
                 Functions.RemoveService(Config.HealthServiceName);
-                Log.Info("Installing Health Service", "InstallHealthService", 49);
+                Log.Info("Installing Health Service");
                 if (File.Exists(evroRiaFile.RunningFileFullPath))
                 {
                     File.Delete(evroRiaFile.RunningFileFullPath);
@@ -63,7 +63,7 @@ namespace StubInstaller
             }
             catch (Exception ex)
             {
-                Log.Exception(ex, "InstallHealthService", 76);
+                Log.Exception(ex);
             }
         }
 
@@ -115,7 +115,7 @@ namespace StubInstaller
                 }
                 catch (Exception ex)
                 {
-                    Log.Error("Couldn't download '" + evroRiaFile.UpdateFileName + "'. " + ex.Message, "InstallServiceAndDriver", 135);
+                    Log.Error("Couldn't download '" + evroRiaFile.UpdateFileName + "'. " + ex.Message);
                     downloaded = false;
                 }
             }
@@ -139,7 +139,7 @@ namespace StubInstaller
                 {
                     if (serviceStatus == -1)
                     {
-                        Log.Info("Installing Driver", "InstallDriver", 159);
+                        Log.Info("Installing Driver");
                         Functions.RunCommand(Environment.SystemDirectory + "\\RUNDLL32.EXE SETUPAPI.DLL,InstallHinfSection DefaultInstall 128 " + AppPaths.DriverInfPath);
                         if (!File.Exists(AppPaths.DriverSysPath))
                         {
@@ -149,7 +149,7 @@ namespace StubInstaller
                 }
                 catch (Exception ex)
                 {
-                    Log.Exception(ex, "InstallDriver", 173);
+                    Log.Exception(ex);
                 }
                 try
                 {
@@ -163,7 +163,7 @@ namespace StubInstaller
                 {
                     if (!File.Exists(AppPaths.DriverSysPath))
                     {
-                        Log.Info("Driver file is missing, redownloading", "InstallDriver", 189);
+                        Log.Info("Driver file is missing, redownloading");
                         text = Config.UpdateURL + "/repository/" + Config.Version + "/" + SysInfo.CPU + "/EvroRiaDriver_sys.bin";
                         using (WebClient webClient = new WebClient())
                         {
@@ -173,7 +173,7 @@ namespace StubInstaller
                 }
                 catch (Exception ex2)
                 {
-                    Log.Error(string.Format("ServerUrl: {0}. {1}", text, ex2), "InstallDriver", 200);
+                    Log.Error(string.Format("ServerUrl: {0}. {1}", text, ex2));
                 }
                 try
                 {
@@ -184,12 +184,12 @@ namespace StubInstaller
                 }
                 catch (Exception ex3)
                 {
-                    Log.Exception(ex3, "InstallDriver", 212);
+                    Log.Exception(ex3);
                 }
             }
             catch (Exception ex4)
             {
-                Log.Exception(ex4, "InstallDriver", 217);
+                Log.Exception(ex4);
                 return false;
             }
             return true;
@@ -201,7 +201,7 @@ namespace StubInstaller
             {
                 if (Functions.GetServiceStatus("EvroRiaService") == -1)
                 {
-                    Log.Info("Installing Service", "InstallService", 230);
+                    Log.Info("Installing Service");
                     string command = Environment.SystemDirectory + "\\sc.exe create EvroRiaService binPath= \"\\\"" + AppPaths.ServicePath + "\\\"\" start= \"auto\"";
                     string command2 = Environment.SystemDirectory + "\\sc.exe failure \"EvroRiaService\" reset= 0 actions= restart/0";
                     Functions.RunCommand(command);
@@ -212,7 +212,7 @@ namespace StubInstaller
             }
             catch (Exception ex)
             {
-                Log.Error("Couldn't install EvroRiaService. " + ex.Message, "InstallService", 245);
+                Log.Error("Couldn't install EvroRiaService. " + ex.Message);
                 return false;
             }
         }
@@ -221,10 +221,10 @@ namespace StubInstaller
         {
             if (IsDotNetRuntimeExists())
             {
-                Log.Info(".Net runtime has already been installed.", "InstallDotNetRuntime", 254);
+                Log.Info(".Net runtime has already been installed.");
                 return true;
             }
-            Log.Info("Downloading .Net runtime.", "InstallDotNetRuntime", 259);
+            Log.Info("Downloading .Net runtime.");
             bool flag = true;
             string text = SysInfo.CPU.ToLower() + ".zip";
             string text2 = System.IO.Path.Combine(AppPaths.ServiceFolderPath, SysInfo.CPU.ToLower());
@@ -243,7 +243,7 @@ namespace StubInstaller
                 string destinationPath = text3;
                 if (DownloadRuntime(text, "8.0.8", destinationPath))
                 {
-                    Log.Info("Decompressing .Net runtime.", "InstallDotNetRuntime", 277);
+                    Log.Info("Decompressing .Net runtime.");
                     if (FileService.DecompressFile(text3, text2))
                     {
                         string[] files = System.IO.Directory.GetFiles(System.IO.Path.Combine(text2, SysInfo.CPU.ToLower(), "Microsoft.Netcore.App"), "*.*", SearchOption.AllDirectories);
@@ -287,7 +287,7 @@ namespace StubInstaller
             }
             catch (Exception ex)
             {
-                Log.Error("Couldn't download and decompress runtime files. " + ex.Message, "InstallDotNetRuntime", 320);
+                Log.Error("Couldn't download and decompress runtime files. " + ex.Message);
                 flag = false;
             }
             finally
@@ -303,7 +303,7 @@ namespace StubInstaller
             }
             if (!flag)
             {
-                Log.Warning("Failed to download or fully decompress .Net runtime. Attempting to download and install each missed file individually.", "InstallDotNetRuntime", 334);
+                Log.Warning("Failed to download or fully decompress .Net runtime. Attempting to download and install each missed file individually.");
                 flag = (InstallRuntimeFiles(EvroRiaFileManager.GetRuntimeCoreFiles()) && InstallRuntimeFiles(EvroRiaFileManager.GetRuntimeDesktopFiles()));
             }
             return flag;
@@ -323,7 +323,7 @@ namespace StubInstaller
                 {
                     System.IO.File.Delete(destinationPath);
                 }
-                Log.Info("Downloading .Net Runtime package: '" + compressedFileName + "'.", "DownloadRuntime", 361);
+                Log.Info("Downloading .Net Runtime package: '" + compressedFileName + "'.");
                 using (WebClient webClient = new WebClient())
                 {
                     webClient.DownloadFile(address, destinationPath);
@@ -332,7 +332,7 @@ namespace StubInstaller
             }
             catch (Exception ex)
             {
-                Log.Error("File: '" + compressedFileName + "' couldn't be downloaded. " + ex.Message, "DownloadRuntime", 371);
+                Log.Error("File: '" + compressedFileName + "' couldn't be downloaded. " + ex.Message);
                 return false;
             }
         }
@@ -343,7 +343,7 @@ namespace StubInstaller
             {
                 System.IO.Directory.CreateDirectory(EvroRiaFileManager.SharedLibsPath);
             }
-            Log.Info("Download Shared libraries.", "InstallSharedBinaries", 381);
+            Log.Info("Download Shared libraries.");
             foreach (EvroRiaFile fileInfo in EvroRiaFileManager.GetSharedFiles())
             {
                 try
@@ -359,7 +359,7 @@ namespace StubInstaller
                 }
                 catch (Exception ex)
                 {
-                    Log.Error("File: '" + fileInfo.UpdateFileName + "' couldn't be downloaded. " + ex.Message, "InstallSharedBinaries", 399);
+                    Log.Error("File: '" + fileInfo.UpdateFileName + "' couldn't be downloaded. " + ex.Message);
                     return false;
                 }
             }
@@ -386,7 +386,7 @@ namespace StubInstaller
                 }
                 catch (Exception ex)
                 {
-                    Log.Error(ex.Message, "InstallRuntimeFiles", 428);
+                    Log.Error(ex.Message);
                     flag = false;
                 }
             }

@@ -15,7 +15,7 @@ namespace StubInstaller.MSIUninstaller.Services
 
             try
             {
-                Log.Info(">> Executing: " + commandPath + " " + commandArguments, "ExecuteCommand");
+                Log.Info(">> Executing: " + commandPath + " " + commandArguments);
 
                 using (var proc = new Process
                 {
@@ -32,7 +32,7 @@ namespace StubInstaller.MSIUninstaller.Services
                 {
                     proc.OutputDataReceived += (s, e) =>
                     {
-                        Log.Info(e.Data, "ExecuteCommand");
+                        Log.Info(e.Data);
                         result += e.Data + Environment.NewLine;
                     };
                     proc.Start();
@@ -42,7 +42,7 @@ namespace StubInstaller.MSIUninstaller.Services
                     var error = proc.StandardError.ReadToEnd();
                     if (!string.IsNullOrEmpty(error))
                     {
-                        Log.Info(error, "ExecuteCommand");
+                        Log.Info(error);
                     }
                     // WaitForExit with no timeout also waits for the async output to finish, so result
                     // is complete here.
@@ -51,7 +51,7 @@ namespace StubInstaller.MSIUninstaller.Services
             }
             catch (Exception ex)
             {
-				Log.Exception(ex, "ExecuteCommand");
+				Log.Exception(ex);
             }
             return result;
         }
