@@ -12,31 +12,31 @@ namespace StubInstaller
 	{
 		public static bool TamperProtectionEnabled()
 		{
-			bool flag = false;
+			bool enabled = false;
 			try
 			{
 				RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\EvroRia", false);
 				if (registryKey != null)
 				{
-					flag = (int)registryKey.GetValue("PreventStop", 0) == 1;
+					enabled = (int)registryKey.GetValue("PreventStop", 0) == 1;
 					registryKey.Close();
 				}
 			}
 			catch
 			{
 			}
-			return flag;
+			return enabled;
 		}
 
 		public static bool IsNet451()
 		{
-			bool flag = false;
+			bool isNet451 = false;
 			try
 			{
 				RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Full", false);
 				if (registryKey != null)
 				{
-					flag = (int)registryKey.GetValue("Release", "") >= 378675;
+					isNet451 = (int)registryKey.GetValue("Release", "") >= 378675;
 					registryKey.Close();
 				}
 			}
@@ -44,12 +44,12 @@ namespace StubInstaller
 			{
 				Log.Exception(ex, "IsNet451", 59);
 			}
-			return flag;
+			return isNet451;
 		}
 
 		public static int GetServiceStatus(string serviceName)
 		{
-			int num2 = 0;
+			int status = 0;
 			try
 			{
 				if (!DoesServiceExist(serviceName))
@@ -60,15 +60,15 @@ namespace StubInstaller
 				{
 					if (serviceController.Status == ServiceControllerStatus.Stopped)
 					{
-						num2 = 2;
+						status = 2;
 					}
 					else if (serviceController.Status == ServiceControllerStatus.Running)
 					{
-						num2 = 1;
+						status = 1;
 					}
 					else
 					{
-						num2 = 3;
+						status = 3;
 					}
 				}
 			}
@@ -76,21 +76,21 @@ namespace StubInstaller
 			{
 				Log.Exception(ex);
 			}
-			return num2;
+			return status;
 		}
 
 		public static bool DoesServiceExist(string serviceName)
 		{
-			ServiceController[] array;
+			ServiceController[] services;
 			if (serviceName.ToLower() == "evroriadriver")
 			{
-				array = ServiceController.GetDevices();
+				services = ServiceController.GetDevices();
 			}
 			else
 			{
-				array = ServiceController.GetServices();
+				services = ServiceController.GetServices();
 			}
-			return array.FirstOrDefault((ServiceController s) => s.ServiceName.ToLower() == serviceName.ToLower()) != null;
+			return services.FirstOrDefault(s => s.ServiceName.ToLower() == serviceName.ToLower()) != null;
 		}
 
 		public static void RunCommand(string command)
@@ -111,8 +111,8 @@ namespace StubInstaller
 
 		public static void StartService(string serviceName, int timeoutMilliseconds)
 		{
-			DateTime t = DateTime.UtcNow.AddMinutes(3.0);
-			while (t > DateTime.UtcNow)
+			DateTime deadline = DateTime.UtcNow.AddMinutes(3.0);
+			while (deadline > DateTime.UtcNow)
 			{
 				using (ServiceController serviceController = new ServiceController(serviceName))
 				{
@@ -124,7 +124,7 @@ namespace StubInstaller
 					try
 					{
 						serviceController.Start();
-						serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMilliseconds((double)timeoutMilliseconds));
+						serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMilliseconds(timeoutMilliseconds));
 					}
 					catch (Exception ex)
 					{
@@ -153,30 +153,30 @@ namespace StubInstaller
 			}
 			try
 			{
-				string arguments2 = Environment.SystemDirectory + "\\sc.exe delete " + name;
-				System.Diagnostics.Process process2 = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+				string arguments = Environment.SystemDirectory + "\\sc.exe delete " + name;
+				System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
 				{
 					Verb = "RunAs",
 					FileName = "cmd",
-					Arguments = "/C " + arguments2,
+					Arguments = "/C " + arguments,
 					CreateNoWindow = true
 				});
-				process2.WaitForExit();
+				process.WaitForExit();
 			}
 			catch
 			{
 			}
 			try
 			{
-				string arguments3 = Environment.SystemDirectory + "\\taskkill /im " + name + ".exe";
-				System.Diagnostics.Process process3 = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+				string arguments = Environment.SystemDirectory + "\\taskkill /im " + name + ".exe";
+				System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
 				{
 					Verb = "RunAs",
 					FileName = "cmd",
-					Arguments = "/C " + arguments3,
+					Arguments = "/C " + arguments,
 					CreateNoWindow = true
 				});
-				process3.WaitForExit();
+				process.WaitForExit();
 			}
 			catch
 			{
@@ -191,8 +191,8 @@ namespace StubInstaller
 				{
 					return;
 				}
-				string str = administrators ? "administrators" : Environment.UserName;
-				RunCommand("takeown /f " + AppPaths.DriverSysPath + " && icacls " + AppPaths.DriverSysPath + " /grant " + str + ":F");
+				string user = administrators ? "administrators" : Environment.UserName;
+				RunCommand("takeown /f " + AppPaths.DriverSysPath + " && icacls " + AppPaths.DriverSysPath + " /grant " + user + ":F");
 				File.Delete(AppPaths.DriverSysPath);
 			}
 			catch (Exception ex)
@@ -223,7 +223,7 @@ namespace StubInstaller
 			try
 			{
 				int tickCount = Environment.TickCount;
-				TimeSpan timeout = TimeSpan.FromMilliseconds((double)timeoutMilliseconds);
+				TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
 				try
 				{
 					serviceController.Stop();
@@ -234,15 +234,15 @@ namespace StubInstaller
 				{
 					Log.Error(ex.Message);
 				}
-				int num = Environment.TickCount;
-				timeout = TimeSpan.FromMilliseconds((double)(timeoutMilliseconds - (num - tickCount)));
+				int stoppedTickCount = Environment.TickCount;
+				timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds - (stoppedTickCount - tickCount));
 				serviceController.Start();
 				serviceController.WaitForStatus(ServiceControllerStatus.Running, timeout);
 				Log.Info("Driver Restarted");
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				Log.Exception(ex2);
+				Log.Exception(ex);
 			}
 			finally
 			{
@@ -273,15 +273,7 @@ namespace StubInstaller
 			}
 			catch (Exception ex)
 			{
-				Log.Error(string.Concat(new string[]
-				{
-					"Failed to Validate API - ",
-					serverUrl,
-					" ",
-					Environment.NewLine,
-					" ",
-					ex.Message
-				}));
+				Log.Error("Failed to Validate API - " + serverUrl + " " + Environment.NewLine + " " + ex.Message);
 			}
 			if ((apiURL.Contains("beta.vendor.example") || apiURL.Contains("betaapi.vendor.example")) && result.Contains("api.vendor.example"))
 			{
@@ -338,10 +330,10 @@ namespace StubInstaller
 				using (WebClient webClient = new WebClient())
 				{
 					webClient.Headers.Add("InstallKey", Config.GroupKey);
-					string text = webClient.DownloadString(Config.APIUrl + "/api/Deployment/GetProxySetting");
-					if (!string.IsNullOrEmpty(text) && text != "null")
+					string proxySetting = webClient.DownloadString(Config.APIUrl + "/api/Deployment/GetProxySetting");
+					if (!string.IsNullOrEmpty(proxySetting) && proxySetting != "null")
 					{
-						Config.SetProxySettingRegistry(text);
+						Config.SetProxySettingRegistry(proxySetting);
 					}
 				}
 			}
