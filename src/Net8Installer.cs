@@ -32,7 +32,7 @@ namespace StubInstaller
         {
             try
             {
-                EvroRiaFile evroRiaFile = EvroRiaFileManager.GetMainFiles().FirstOrDefault((EvroRiaFile f) => f.IsHealthService);
+                EvroRiaFile evroRiaFile = EvroRiaFileManager.GetMainFiles().FirstOrDefault(f => f.IsHealthService);
                 if (evroRiaFile == null)
                 {
                     return;
@@ -69,18 +69,18 @@ namespace StubInstaller
 
         private static bool InstallServiceAndDriver(bool serviceExists, bool driverExists)
         {
-            if ((serviceExists == true) & (driverExists == true))
+            if (serviceExists && driverExists)
             {
                 return true;
             }
-            bool flag = false;
-            bool flag2 = false;
+            bool driverDownloaded = false;
+            bool serviceDownloaded = false;
             bool downloaded = true;
             foreach (EvroRiaFile evroRiaFile in EvroRiaFileManager.GetMainFiles())
             {
                 try
                 {
-                    if (evroRiaFile.IsRemediator || evroRiaFile.IsHealthService || (evroRiaFile.IsService & serviceExists) || (evroRiaFile.IsDriver & driverExists))
+                    if (evroRiaFile.IsRemediator || evroRiaFile.IsHealthService || (evroRiaFile.IsService && serviceExists) || (evroRiaFile.IsDriver && driverExists))
                     {
                         continue;
                     }
@@ -106,11 +106,11 @@ namespace StubInstaller
                     }
                     if (evroRiaFile.IsService)
                     {
-                        flag2 = true;
+                        serviceDownloaded = true;
                     }
                     if (evroRiaFile.IsDriver)
                     {
-                        flag = true;
+                        driverDownloaded = true;
                     }
                 }
                 catch (Exception ex)
@@ -119,11 +119,11 @@ namespace StubInstaller
                     downloaded = false;
                 }
             }
-            if (flag2 && !InstallService())
+            if (serviceDownloaded && !InstallService())
             {
                 return false;
             }
-            if (flag && !InstallDriver())
+            if (driverDownloaded && !InstallDriver())
             {
                 return false;
             }
@@ -158,22 +158,22 @@ namespace StubInstaller
                 catch
                 {
                 }
-                string text = "";
+                string driverUrl = "";
                 try
                 {
                     if (!File.Exists(AppPaths.DriverSysPath))
                     {
                         Log.Info("Driver file is missing, redownloading");
-                        text = Config.UpdateURL + "/repository/" + Config.Version + "/" + SysInfo.CPU + "/EvroRiaDriver_sys.bin";
+                        driverUrl = Config.UpdateURL + "/repository/" + Config.Version + "/" + SysInfo.CPU + "/EvroRiaDriver_sys.bin";
                         using (WebClient webClient = new WebClient())
                         {
-                            webClient.DownloadFile(text, AppPaths.DriverSysPath);
+                            webClient.DownloadFile(driverUrl, AppPaths.DriverSysPath);
                         }
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    Log.Error(string.Format("ServerUrl: {0}. {1}", text, ex2));
+                    Log.Error(string.Format("ServerUrl: {0}. {1}", driverUrl, ex));
                 }
                 try
                 {
@@ -182,14 +182,14 @@ namespace StubInstaller
                         Functions.RestartService("EvroRiaDriver", 30000);
                     }
                 }
-                catch (Exception ex3)
+                catch (Exception ex)
                 {
-                    Log.Exception(ex3);
+                    Log.Exception(ex);
                 }
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                Log.Exception(ex4);
+                Log.Exception(ex);
                 return false;
             }
             return true;
@@ -225,93 +225,92 @@ namespace StubInstaller
                 return true;
             }
             Log.Info("Downloading .Net runtime.");
-            bool flag = true;
-            string text = SysInfo.CPU.ToLower() + ".zip";
-            string text2 = System.IO.Path.Combine(AppPaths.ServiceFolderPath, SysInfo.CPU.ToLower());
-            string text3 = System.IO.Path.Combine(AppPaths.ServiceFolderPath, text);
-            List<string> list = new List<string>();
+            bool installed = true;
+            string compressedFileName = SysInfo.CPU.ToLower() + ".zip";
+            string extractFolderPath = Path.Combine(AppPaths.ServiceFolderPath, SysInfo.CPU.ToLower());
+            string compressedFilePath = Path.Combine(AppPaths.ServiceFolderPath, compressedFileName);
+            List<string> missedFiles = new List<string>();
             try
             {
-                if (!System.IO.Directory.Exists(EvroRiaFileManager.SharedCoreLibsPath))
+                if (!Directory.Exists(EvroRiaFileManager.SharedCoreLibsPath))
                 {
-                    System.IO.Directory.CreateDirectory(EvroRiaFileManager.SharedCoreLibsPath);
+                    Directory.CreateDirectory(EvroRiaFileManager.SharedCoreLibsPath);
                 }
-                if (!System.IO.Directory.Exists(EvroRiaFileManager.SharedDesktopLibsPath))
+                if (!Directory.Exists(EvroRiaFileManager.SharedDesktopLibsPath))
                 {
-                    System.IO.Directory.CreateDirectory(EvroRiaFileManager.SharedDesktopLibsPath);
+                    Directory.CreateDirectory(EvroRiaFileManager.SharedDesktopLibsPath);
                 }
-                string destinationPath = text3;
-                if (DownloadRuntime(text, "8.0.8", destinationPath))
+                if (DownloadRuntime(compressedFileName, "8.0.8", compressedFilePath))
                 {
                     Log.Info("Decompressing .Net runtime.");
-                    if (FileService.DecompressFile(text3, text2))
+                    if (FileService.DecompressFile(compressedFilePath, extractFolderPath))
                     {
-                        string[] files = System.IO.Directory.GetFiles(System.IO.Path.Combine(text2, SysInfo.CPU.ToLower(), "Microsoft.Netcore.App"), "*.*", SearchOption.AllDirectories);
-                        string[] files2 = System.IO.Directory.GetFiles(System.IO.Path.Combine(text2, SysInfo.CPU.ToLower(), "Microsoft.WindowsDesktop.App"), "*.*", SearchOption.AllDirectories);
+                        string[] coreFiles = Directory.GetFiles(Path.Combine(extractFolderPath, SysInfo.CPU.ToLower(), "Microsoft.Netcore.App"), "*.*", SearchOption.AllDirectories);
+                        string[] desktopFiles = Directory.GetFiles(Path.Combine(extractFolderPath, SysInfo.CPU.ToLower(), "Microsoft.WindowsDesktop.App"), "*.*", SearchOption.AllDirectories);
                         foreach (EvroRiaFile fileInfo in EvroRiaFileManager.GetRuntimeCoreFiles())
                         {
-                            string text4 = ((IEnumerable<string>)files).FirstOrDefault((string f) => f.EndsWith(fileInfo.RunningFileNameOnServer + ".bin", StringComparison.OrdinalIgnoreCase));
-                            if (text4 == null)
+                            string extractedFilePath = coreFiles.FirstOrDefault(f => f.EndsWith(fileInfo.RunningFileNameOnServer + ".bin", StringComparison.OrdinalIgnoreCase));
+                            if (extractedFilePath == null)
                             {
-                                list.Add(fileInfo.UpdateFileName);
-                                flag = false;
+                                missedFiles.Add(fileInfo.UpdateFileName);
+                                installed = false;
                             }
                             else
                             {
-                                System.IO.File.Move(text4, fileInfo.RunningFileFullPath);
+                                File.Move(extractedFilePath, fileInfo.RunningFileFullPath);
                             }
                         }
-                        foreach (EvroRiaFile fileInfo2 in EvroRiaFileManager.GetRuntimeDesktopFiles())
+                        foreach (EvroRiaFile fileInfo in EvroRiaFileManager.GetRuntimeDesktopFiles())
                         {
-                            string text5 = ((IEnumerable<string>)files2).FirstOrDefault((string f) => f.EndsWith(fileInfo2.RunningFileNameOnServer + ".bin", StringComparison.OrdinalIgnoreCase));
-                            if (text5 == null)
+                            string extractedFilePath = desktopFiles.FirstOrDefault(f => f.EndsWith(fileInfo.RunningFileNameOnServer + ".bin", StringComparison.OrdinalIgnoreCase));
+                            if (extractedFilePath == null)
                             {
-                                list.Add(fileInfo2.UpdateFileName);
-                                flag = false;
+                                missedFiles.Add(fileInfo.UpdateFileName);
+                                installed = false;
                             }
                             else
                             {
-                                System.IO.File.Move(text5, fileInfo2.RunningFileFullPath);
+                                File.Move(extractedFilePath, fileInfo.RunningFileFullPath);
                             }
                         }
                     }
                     else
                     {
-                        flag = false;
+                        installed = false;
                     }
                 }
                 else
                 {
-                    flag = false;
+                    installed = false;
                 }
             }
             catch (Exception ex)
             {
                 Log.Error("Couldn't download and decompress runtime files. " + ex.Message);
-                flag = false;
+                installed = false;
             }
             finally
             {
-                if (System.IO.File.Exists(text3))
+                if (File.Exists(compressedFilePath))
                 {
-                    System.IO.File.Delete(text3);
+                    File.Delete(compressedFilePath);
                 }
-                if (System.IO.Directory.Exists(text2))
+                if (Directory.Exists(extractFolderPath))
                 {
-                    System.IO.Directory.Delete(text2, true);
+                    Directory.Delete(extractFolderPath, true);
                 }
             }
-            if (!flag)
+            if (!installed)
             {
                 Log.Warning("Failed to download or fully decompress .Net runtime. Attempting to download and install each missed file individually.");
-                flag = (InstallRuntimeFiles(EvroRiaFileManager.GetRuntimeCoreFiles()) && InstallRuntimeFiles(EvroRiaFileManager.GetRuntimeDesktopFiles()));
+                installed = InstallRuntimeFiles(EvroRiaFileManager.GetRuntimeCoreFiles()) && InstallRuntimeFiles(EvroRiaFileManager.GetRuntimeDesktopFiles());
             }
-            return flag;
+            return installed;
         }
 
         private static bool IsDotNetRuntimeExists()
         {
-            return System.IO.Directory.Exists(EvroRiaFileManager.SharedCoreLibsPath) && System.IO.Directory.Exists(EvroRiaFileManager.SharedDesktopLibsPath) && EvroRiaFileManager.GetRuntimeCoreFiles().Union(EvroRiaFileManager.GetRuntimeDesktopFiles()).All((EvroRiaFile f) => System.IO.File.Exists(f.RunningFileFullPath));
+            return Directory.Exists(EvroRiaFileManager.SharedCoreLibsPath) && Directory.Exists(EvroRiaFileManager.SharedDesktopLibsPath) && EvroRiaFileManager.GetRuntimeCoreFiles().Union(EvroRiaFileManager.GetRuntimeDesktopFiles()).All(f => File.Exists(f.RunningFileFullPath));
         }
 
         private static bool DownloadRuntime(string compressedFileName, string runtimeVersion, string destinationPath)
@@ -319,9 +318,9 @@ namespace StubInstaller
             try
             {
                 string address = Config.UpdateURL + "/repository/dotnetruntimes/" + runtimeVersion + "/" + compressedFileName;
-                if (System.IO.File.Exists(destinationPath))
+                if (File.Exists(destinationPath))
                 {
-                    System.IO.File.Delete(destinationPath);
+                    File.Delete(destinationPath);
                 }
                 Log.Info("Downloading .Net Runtime package: '" + compressedFileName + "'.");
                 using (WebClient webClient = new WebClient())
@@ -339,16 +338,16 @@ namespace StubInstaller
 
         public static bool InstallSharedBinaries()
         {
-            if (!System.IO.Directory.Exists(EvroRiaFileManager.SharedLibsPath))
+            if (!Directory.Exists(EvroRiaFileManager.SharedLibsPath))
             {
-                System.IO.Directory.CreateDirectory(EvroRiaFileManager.SharedLibsPath);
+                Directory.CreateDirectory(EvroRiaFileManager.SharedLibsPath);
             }
             Log.Info("Download Shared libraries.");
             foreach (EvroRiaFile fileInfo in EvroRiaFileManager.GetSharedFiles())
             {
                 try
                 {
-                    if (!System.IO.File.Exists(fileInfo.RunningFileFullPath))
+                    if (!File.Exists(fileInfo.RunningFileFullPath))
                     {
                         string address = Config.UpdateURL + "/repository/" + Config.Version + "/" + SysInfo.CPU + "/" + fileInfo.UpdateFileName;
                         using (WebClient webClient = new WebClient())
@@ -369,15 +368,15 @@ namespace StubInstaller
 
         public static bool InstallRuntimeFiles(IEnumerable<EvroRiaFile> files)
         {
-            bool flag = true;
+            bool installed = true;
             foreach (EvroRiaFile evroRiaFile in files)
             {
                 try
                 {
-                    if (!System.IO.File.Exists(evroRiaFile.RunningFileFullPath))
+                    if (!File.Exists(evroRiaFile.RunningFileFullPath))
                     {
-                        string text = "Microsoft." + (evroRiaFile.DirectoryPath.Contains("netcore.app") ? "NETCore" : "WindowsDesktop") + ".App/" + evroRiaFile.RunningFileNameOnServer + ".bin";
-                        string address = Config.UpdateURL + "/repository/DotNetRuntimes/8.0.8/" + SysInfo.CPU + "/" + text;
+                        string serverFilePath = "Microsoft." + (evroRiaFile.DirectoryPath.Contains("netcore.app") ? "NETCore" : "WindowsDesktop") + ".App/" + evroRiaFile.RunningFileNameOnServer + ".bin";
+                        string address = Config.UpdateURL + "/repository/DotNetRuntimes/8.0.8/" + SysInfo.CPU + "/" + serverFilePath;
                         using (WebClient webClient = new WebClient())
                         {
                             webClient.DownloadFile(address, evroRiaFile.RunningFileFullPath);
@@ -387,10 +386,10 @@ namespace StubInstaller
                 catch (Exception ex)
                 {
                     Log.Error(ex.Message);
-                    flag = false;
+                    installed = false;
                 }
             }
-            return flag;
+            return installed;
         }
     }
 }
