@@ -8,7 +8,7 @@ namespace StubInstaller
 {
     internal class Net451Installer
     {
-        public static void Install(List<string> customValues, bool serviceExists, bool driverExists, bool heathServiceExists)
+        public static void Install(List<string> customValues, bool serviceExists, bool driverExists, bool healthServiceExists)
         {
             if (serviceExists)
             {
@@ -21,39 +21,29 @@ namespace StubInstaller
                 Log.Error("Invalid uniqueidentifier provided");
                 return;
             }
-            if (customValues.Any<string>())
+            if (customValues.Any())
             {
-                foreach (string text in customValues)
+                foreach (string customValue in customValues)
                 {
-                    if (text.Contains(":"))
+                    if (customValue.Contains(":"))
                     {
-                        string text2 = text.Split(new char[] { ':' })[0].Trim();
-                        string text3 = text.Split(new char[] { ':' }, 2)[1].Trim();
+                        string name = customValue.Split(new char[] { ':' })[0].Trim();
+                        string value = customValue.Split(new char[] { ':' }, 2)[1].Trim();
                         try
                         {
                             using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia\\CustomValues"))
                             {
-                                key.SetValue(text2, text3, RegistryValueKind.String);
+                                key.SetValue(name, value, RegistryValueKind.String);
                             }
                         }
                         catch (Exception ex)
                         {
-                            Log.Error(string.Concat(new string[]
-                            {
-                                "Unable to Save Custom Value: ",
-                                text2,
-                                " ",
-                                text3,
-                                " ",
-                                Environment.NewLine,
-                                " ",
-                                ex.Message
-                            }));
+                            Log.Error("Unable to Save Custom Value: " + name + " " + value + " " + Environment.NewLine + " " + ex.Message);
                         }
                     }
                 }
             }
-            bool flag = false;
+            bool driverFailedToStart = false;
             Functions.GetProxySetting();
             if (!File.Exists(AppPaths.ServicePath + ".config"))
             {
@@ -79,7 +69,7 @@ namespace StubInstaller
                         if (driverExists && File.Exists(AppPaths.DriverSysPath))
                         {
                             Log.Warning("EvroRiaDriver already installed but failed to start");
-                            flag = true;
+                            driverFailedToStart = true;
                         }
                         else
                         {
@@ -92,7 +82,7 @@ namespace StubInstaller
                     }
                 }
             }
-            if (heathServiceExists)
+            if (healthServiceExists)
             {
                 if (Functions.GetServiceStatus(Config.HealthServiceName) == 1)
                 {
@@ -104,8 +94,8 @@ namespace StubInstaller
                     if (Functions.GetServiceStatus(Config.HealthServiceName) != 1)
                     {
                         Installer.StopAndDeleteService(Config.HealthServiceName, false);
-                        heathServiceExists = Functions.DoesServiceExist(Config.HealthServiceName);
-                        if (heathServiceExists)
+                        healthServiceExists = Functions.DoesServiceExist(Config.HealthServiceName);
+                        if (healthServiceExists)
                         {
                             Log.Warning(Config.HealthServiceName + " already installed but failed to start");
                         }
@@ -116,7 +106,7 @@ namespace StubInstaller
                     }
                 }
             }
-            if (flag)
+            if (driverFailedToStart)
             {
                 Log.Error("Install failed");
                 Installer.InstallHealthService();
