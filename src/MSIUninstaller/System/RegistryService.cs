@@ -89,48 +89,47 @@ namespace StubInstaller.MSIUninstaller.System
         /// </summary>
         public static string GetType(string szHive, string szRegRoot, string szRegValue, int iWow)
         {
-            int num = 0;
+            int keyHandle = 0;
             int valueType = 0;
             int lpcbData = 0;
             string result = "NA";
-            if (RegOpenKeyEx(RegHive(szHive), szRegRoot, 0, (int)RegistryRights.ReadKey | iWow, out num) == 0)
+            if (RegOpenKeyEx(RegHive(szHive), szRegRoot, 0, (int)RegistryRights.ReadKey | iWow, out keyHandle) == MSIServiceResult.NoError)
             {
                 // Buffer starts at 10 and grows by one per retry until the data fits, so a long
                 // value takes many calls.
-                int num2 = 10;
-                int num3 = 0;
-                bool flag = false;
-                while (!flag)
+                int bufferSize = 10;
+                int queryResult = 0;
+                bool done = false;
+                while (!done)
                 {
-                    StringBuilder stringBuilder = new StringBuilder(num2);
-                    lpcbData = num2;
+                    StringBuilder stringBuilder = new StringBuilder(bufferSize);
+                    lpcbData = bufferSize;
                     try
                     {
-                        num3 = RegQueryValueEx(num, szRegValue, 0, out valueType, stringBuilder, ref lpcbData);
+                        queryResult = RegQueryValueEx(keyHandle, szRegValue, 0, out valueType, stringBuilder, ref lpcbData);
                     }
                     catch
                     {
                     }
-                    // 234 is ErrorMoreData: the buffer was too small, so retry with a larger one.
-                    if (num3 == 234)
+                    // The buffer was too small, so retry with a larger one.
+                    if (queryResult == MSIServiceResult.ErrorMoreData)
                     {
-                        num2++;
+                        bufferSize++;
                     }
-                    else if (num3 == 0)
+                    else if (queryResult == MSIServiceResult.NoError)
                     {
-                        flag = true;
-                        stringBuilder.ToString();
+                        done = true;
                         result = RegValueType(valueType);
                     }
                     else
                     {
-                        flag = true;
+                        done = true;
                     }
                     stringBuilder.Remove(0, stringBuilder.Length);
                 }
                 // The handle is only opened when RegOpenKeyEx returned 0, so it is only closed in
                 // that branch.
-                RegCloseKey(num);
+                RegCloseKey(keyHandle);
             }
             return result;
         }
