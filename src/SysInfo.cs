@@ -1,6 +1,4 @@
 using System;
-using System.Security.Principal;
-using System.ServiceProcess;
 
 namespace StubInstaller
 {

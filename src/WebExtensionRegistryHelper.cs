@@ -1,9 +1,6 @@
 using Microsoft.Win32;
-using StubInstaller;
 using System;
 using System.Collections.Generic;
-using System.Security.Principal;
-using System.ServiceProcess;
 
 namespace StubInstaller
 {
@@ -27,10 +24,10 @@ namespace StubInstaller
             {
                 // The view must match the one used when the policies were written, or the keys are
                 // looked up in the wrong hive.
-                Microsoft.Win32.RegistryView registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
+                RegistryView registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
 
                 // Read the registry value
-                using (var baseKey = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, registryView))
+                using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView))
                 using (var appKey = baseKey.OpenSubKey(registryPath))
                 {
                     if (appKey == null)
@@ -65,11 +62,11 @@ namespace StubInstaller
                     // reuses the previous path, or an empty path on the first entry.
                     foreach (var policy in policyList)
                     {
-                        if (policy.BrowserType == "1")
+                        if (policy.BrowserType == WebBrowserType.Chrome.ToString("d"))
                         {
                             policyPath = ChromePolicyPath;
                         }
-                        else if (policy.BrowserType == "2")
+                        else if (policy.BrowserType == WebBrowserType.Edge.ToString("d"))
                         {
                             policyPath = EdgePolicyPath;
                         }
@@ -133,11 +130,11 @@ namespace StubInstaller
             return policyList;
         }
 
-        private static void DeleteBrowserPolicyIfExists(string valueToDelete, string policyPath, Microsoft.Win32.RegistryView registryView)
+        private static void DeleteBrowserPolicyIfExists(string valueToDelete, string policyPath, RegistryView registryView)
         {
             try
             {
-                using (var baseKey = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, registryView))
+                using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView))
                 using (RegistryKey key = baseKey.OpenSubKey(policyPath, true))
                 {
                     if (key == null)
