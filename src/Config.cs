@@ -229,8 +229,7 @@ namespace StubInstaller
             var costString = GetVal(stringObj, "cost");
             // A missing cost counts as 0; non-numeric text throws, and the APIServers getter then
             // falls back to the default.
-            int localCost = int.Parse(costString.Length > 0 ? costString : "0");
-            return localCost;
+            return int.Parse(costString.Length > 0 ? costString : "0");
         }
         /// <summary>
         /// Case-insensitive. After the quoted key, it skips spaces, colons and quotes, then takes

@@ -69,7 +69,7 @@ namespace StubInstaller
             {
                 _readWriteLock.EnterWriteLock();
 
-                string filePath = Path.Combine(Config.LogFilePath);
+                string filePath = Config.LogFilePath;
                 string logDirectoryPath = Path.GetDirectoryName(filePath);
 
                 if (!Directory.Exists(logDirectoryPath))

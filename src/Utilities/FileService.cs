@@ -12,7 +12,7 @@ namespace StubInstaller.Utilities
         {
 			try
 			{
-                using (System.IO.Compression.ZipArchive zip = System.IO.Compression.ZipFile.Open(sourcePath, System.IO.Compression.ZipArchiveMode.Read))
+                using (ZipArchive zip = ZipFile.Open(sourcePath, ZipArchiveMode.Read))
                 {
                     // ExtractToDirectory throws if any target file already exists, so the call
                     // returns false rather than overwriting files.

@@ -16,7 +16,7 @@ namespace OverrideTool.Common
         public const string OVERRIDE_TEST_FILE = @"permCheck.txt";
         
         static string _programFilesPath;
-        static string _assemblyPath;
+        static string _tlPath;
 
         public static string ProgramFilesPath
         {
@@ -43,11 +43,11 @@ namespace OverrideTool.Common
         {
             get
             {
-                if(string.IsNullOrEmpty(_assemblyPath))
+                if(string.IsNullOrEmpty(_tlPath))
                 {
-                    _assemblyPath = ProgramFilesPath + @"\evroria";
+                    _tlPath = ProgramFilesPath + @"\evroria";
                 }
-                return _assemblyPath;
+                return _tlPath;
             }
         }
     }
